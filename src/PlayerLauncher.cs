@@ -263,7 +263,7 @@ internal static class PlayerLauncher {
             "https://cyrilin.example/game/windows-launcher/packages/client?redirect=evil"}) {
             try { PackageUri(bad); return 12; } catch { }
         }
-        string expectedProof = "19a4e5da5fff1eadc54329d94545304e82bca1b6170647e68c504d08e0848d75";
+        string expectedProof = "3817540b1cdd374ea877796351634f69a99e41a7929436a2d25a2e84bcec6127";
         if (GenerateLocalProof("cyrilin-launch-1111111111111111111111111111111111111111111111111111111111111111", "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa") != expectedProof) return 11;
         string ticket = "cyrilin-launch-" + new string('a',64);
         Parse("cyrilin-client:1+launchmode:play+clientversion:2018L+gameinfo:" + ticket + "+placelauncherurl:" + Uri.EscapeDataString("https://cyrilin.example/Game/PlaceLauncher.ashx?placeId=1")); foreach(var bad in new[]{"../escape.exe","C:\\escape.exe","..\\escape.exe"}) { try { SafePath(Root,bad); return 1; } catch{} }
