@@ -60,8 +60,8 @@ internal static class PlayerLauncher {
                 var request = Parse(args[0]);
                 var form = new Form { Text = "Cyrilin Player", Width = 430, Height = 140, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, StartPosition = FormStartPosition.CenterScreen };
                 try {
-                    var m = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Text = "Sprawdzanie i instalowanie klienta…" };
-                    form.Controls.Add(m);
+                    var status = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Text = "Sprawdzanie i instalowanie klienta…" };
+                    form.Controls.Add(status);
                     // Errors from the async handler are caught here, because nothing else observes
                     // this task.
                     form.Shown += async (_, ignored) => {
@@ -92,18 +92,18 @@ internal static class PlayerLauncher {
     }
     private static Dictionary<string, string> Parse(string input) {
         if (input.Length > 8192 || !input.StartsWith(Scheme + ":1+", StringComparison.Ordinal)) throw new Exception("Nieprawidłowy link gry.");
-        var v = new Dictionary<string,string>(StringComparer.Ordinal); var payload = input.Substring((Scheme+":1+").Length);
+        var values = new Dictionary<string,string>(StringComparer.Ordinal); var payload = input.Substring((Scheme+":1+").Length);
         // Splitting on '+' happens before unescaping, so an encoded '+' inside a value survives. A
         // duplicate key throws in Add, and a missing required key throws at its indexer below.
-        foreach (var part in payload.Split('+')) { int i = part.IndexOf(':'); if (i <= 0) throw new Exception("Nieprawidłowy parametr gry."); v.Add(part.Substring(0,i), Uri.UnescapeDataString(part.Substring(i+1))); }
-        var clientVersion = v["clientversion"];
-        if (v["launchmode"] != "play" || (clientVersion != "2017L" && clientVersion != "2018L" && clientVersion != "2020L" && clientVersion != "2021M")) throw new Exception("Nieobsługiwana wersja klienta.");
-        var placeLauncher = new Uri(v["placelauncherurl"]);
+        foreach (var part in payload.Split('+')) { int i = part.IndexOf(':'); if (i <= 0) throw new Exception("Nieprawidłowy parametr gry."); values.Add(part.Substring(0,i), Uri.UnescapeDataString(part.Substring(i+1))); }
+        var clientVersion = values["clientversion"];
+        if (values["launchmode"] != "play" || (clientVersion != "2017L" && clientVersion != "2018L" && clientVersion != "2020L" && clientVersion != "2021M")) throw new Exception("Nieobsługiwana wersja klienta.");
+        var placeLauncher = new Uri(values["placelauncherurl"]);
         // GetLeftPart(Authority) includes scheme and port, so http or a non-default port yields a
         // different string and fails the comparison.
         if (placeLauncher.GetLeftPart(UriPartial.Authority) != Site || placeLauncher.AbsolutePath != "/Game/PlaceLauncher.ashx" || placeLauncher.UserInfo.Length != 0) throw new Exception("Nieprawidłowy adres gry.");
-        if (!Regex.IsMatch(v["gameinfo"], "^cyrilin-launch-[a-fA-F0-9]{64}$")) throw new Exception("Nieprawidłowy bilet gry.");
-        return v;
+        if (!Regex.IsMatch(values["gameinfo"], "^cyrilin-launch-[a-fA-F0-9]{64}$")) throw new Exception("Nieprawidłowy bilet gry.");
+        return values;
     }
     private static Uri PackageUri(string value) {
         var uri = new Uri(value, UriKind.Absolute);
@@ -266,17 +266,17 @@ internal static class PlayerLauncher {
         string ticket = "cyrilin-launch-" + new string('a',64);
         Parse("cyrilin-client:1+launchmode:play+clientversion:2018L+gameinfo:" + ticket + "+placelauncherurl:" + Uri.EscapeDataString("https://cyrilin.example/Game/PlaceLauncher.ashx?placeId=1")); foreach(var bad in new[]{"../escape.exe","C:\\escape.exe","..\\escape.exe"}) { try { SafePath(Root,bad); return 1; } catch{} }
         try { Parse("cyrilin-client:1+launchmode:play+clientversion:2018L+gameinfo:" + ticket + "+placelauncherurl:https%3A%2F%2Fevil.example%2FGame%2FPlaceLauncher.ashx"); return 2; } catch {}
-        string k=Path.Combine(Path.GetTempPath(),"CyrilinPlayerTest-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(k);
-        string exe=Path.Combine(k,"client.test"); string marker=Path.Combine(k,".complete");
+        string folder=Path.Combine(Path.GetTempPath(),"CyrilinPlayerTest-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
+        string exe=Path.Combine(folder,"client.test"); string marker=Path.Combine(folder,".complete");
         try {
             File.WriteAllText(exe,"cache test data"); File.WriteAllText(marker,new string('a',64));
-            if (IsInstalledRelease(exe,k,new string('b',64))) return 3; if(!IsInstalledRelease(exe,k,new string('a',64))) return 4;
-            ConfigureClient(exe); var doc=new XmlDocument { XmlResolver=null }; doc.Load(Path.Combine(k,"AppSettings.xml")); if(doc.DocumentElement["BaseUrl"].InnerText!=Site || doc.DocumentElement["ContentFolder"].InnerText!="content") return 6;
-            File.WriteAllText(Path.Combine(k,"AppSettings.xml"),"<Settings><ContentFolder>custom-content</ContentFolder><BaseUrl>http://www.roblox.com</BaseUrl></Settings>");
-            ConfigureClient(exe); doc.Load(Path.Combine(k,"AppSettings.xml")); if(doc.DocumentElement["ContentFolder"].InnerText!="custom-content" || doc.DocumentElement["BaseUrl"].InnerText!=Site) return 7;
-            File.Delete(exe); if (IsInstalledRelease(exe,k,new string('a',64))) return 5;
+            if (IsInstalledRelease(exe,folder,new string('b',64))) return 3; if(!IsInstalledRelease(exe,folder,new string('a',64))) return 4;
+            ConfigureClient(exe); var doc=new XmlDocument { XmlResolver=null }; doc.Load(Path.Combine(folder,"AppSettings.xml")); if(doc.DocumentElement["BaseUrl"].InnerText!=Site || doc.DocumentElement["ContentFolder"].InnerText!="content") return 6;
+            File.WriteAllText(Path.Combine(folder,"AppSettings.xml"),"<Settings><ContentFolder>custom-content</ContentFolder><BaseUrl>http://www.roblox.com</BaseUrl></Settings>");
+            ConfigureClient(exe); doc.Load(Path.Combine(folder,"AppSettings.xml")); if(doc.DocumentElement["ContentFolder"].InnerText!="custom-content" || doc.DocumentElement["BaseUrl"].InnerText!=Site) return 7;
+            File.Delete(exe); if (IsInstalledRelease(exe,folder,new string('a',64))) return 5;
         }
-        finally { File.Delete(exe); File.Delete(marker); File.Delete(Path.Combine(k,"AppSettings.xml")); Directory.Delete(k); }
+        finally { File.Delete(exe); File.Delete(marker); File.Delete(Path.Combine(folder,"AppSettings.xml")); Directory.Delete(folder); }
         return 0;
     }
 }
