@@ -69,7 +69,7 @@ internal static class PlayerLauncher {
                         catch (Exception ex){ Log(Stage + ".failed", ex); MessageBox.Show(form, ex.Message, "Cyrilin Player", MessageBoxButtons.OK, MessageBoxIcon.Error); form.Close(); }
                     };
                     Application.Run(form);
-                } finally { if (form != null) form.Dispose(); }
+                } finally { form.Dispose(); }
                 return 0;
             } catch (Exception ex) {
                 Log(Stage + ".failed", ex);
