@@ -1,8 +1,9 @@
 // The stand-in for the site https://cyrilin.example (a game's server, not rebuilt here), serving only what
 // the launcher calls, over HTTPS on 127.0.0.1:443.
 // Arguments: the client folder to serve as the package, the data folder, then the client versions.
-// At its start it writes into the data folder a self-signed certificate for cyrilin.example (cert.pem),
-// the route key (local-route.key, kept when present), the package (packages/client.zip) and the manifest
+// At its start it writes into the data folder a self-signed certificate for cyrilin.example (cert.pem
+// and cert.key) and the route key (local-route.key), both kept when present, so that a HOME that trusts
+// the certificate goes on trusting it; then the package (packages/client.zip) and the manifest
 // made from that zip (manifest.json); it serves the last two from disk, so that a test can alter one.
 using System.IO.Compression;
 using System.Net;
@@ -13,12 +14,17 @@ using System.Text.Json;
 
 string client = args[0], data = args[1], keyPath = Path.Combine(data, "local-route.key"), zip = Path.Combine(data, "packages", "client.zip");
 Directory.CreateDirectory(Path.GetDirectoryName(zip)!);
-var request = new CertificateRequest("CN=cyrilin.example", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-var names = new SubjectAlternativeNameBuilder();
-names.AddDnsName("cyrilin.example");
-request.CertificateExtensions.Add(names.Build());
-var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-File.WriteAllText(Path.Combine(data, "cert.pem"), certificate.ExportCertificatePem());
+string certPath = Path.Combine(data, "cert.pem"), certKeyPath = Path.Combine(data, "cert.key");
+if (!File.Exists(certPath) || !File.Exists(certKeyPath)) {
+    using var rsa = RSA.Create(2048);
+    var request = new CertificateRequest("CN=cyrilin.example", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    var names = new SubjectAlternativeNameBuilder();
+    names.AddDnsName("cyrilin.example");
+    request.CertificateExtensions.Add(names.Build());
+    File.WriteAllText(certPath, request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)).ExportCertificatePem());
+    File.WriteAllText(certKeyPath, rsa.ExportPkcs8PrivateKeyPem());
+}
+var certificate = X509Certificate2.CreateFromPemFile(certPath, certKeyPath);
 if (!File.Exists(keyPath)) File.WriteAllText(keyPath, Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)));
 File.Delete(zip);
 ZipFile.CreateFromDirectory(client, zip);
